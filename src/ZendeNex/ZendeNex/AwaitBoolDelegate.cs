@@ -1,0 +1,7 @@
+using System.Runtime.CompilerServices;
+using System.Runtime;
+
+namespace ZendeNex {
+    public delegate bool AwaitBoolDelegate();
+    public delegate bool AwaitBoolDelegateObject(object arg1);
+}

@@ -1,0 +1,9 @@
+using System.Html;
+using System.Runtime.CompilerServices;
+using jQueryApi;
+using System.Runtime;
+
+namespace ZendeNex {
+    public delegate void AwaitDelegate(Await aw);
+    public delegate object AwaitObjectDelegate(Await awp);
+}

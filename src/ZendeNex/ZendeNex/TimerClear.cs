@@ -1,0 +1,3 @@
+namespace ZendeNex {
+    public delegate int TimerClearDelegate(int timer);
+}
