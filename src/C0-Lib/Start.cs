@@ -1,14 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Text;
 using jQueryApi;
 using System.Html;
 using System.Runtime.CompilerServices;
 using System.Serialization;
-using MyPas;
-using Query;
-using RpcOp;
-using SudoComm;
 
 [module: IgnoreNamespace]
 namespace ZendeNex

@@ -5,7 +5,6 @@ using System.Html;
 using System.Runtime.CompilerServices;
 using System.Serialization;
 using jQueryApi;
-using jQueryApi.UI.Widgets;
 
 namespace ZendeNex {
     public class Await {

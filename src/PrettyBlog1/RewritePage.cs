@@ -2,7 +2,6 @@ using jQueryApi;
 using System;
 using System.Html;
 using System.Runtime.CompilerServices;
-using System.Text;
 using System.Serialization;
 using ZendeNex;
 

@@ -4,7 +4,6 @@ namespace ZendeNex {
     using System.Html;
     using System.Runtime.CompilerServices;
     using jQueryApi;
-    using UxApi;
 
     /// <summary>
     /// Enhance Global*Interval to allow clearing.

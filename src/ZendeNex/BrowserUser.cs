@@ -4,7 +4,6 @@ namespace ZendeNex {
     using System.Html;
     using System.Serialization;
     using jQueryApi;
-    using UxApi;
     using System.Runtime.CompilerServices;
 
     /// <remarks>

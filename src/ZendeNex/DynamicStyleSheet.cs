@@ -2,7 +2,6 @@ namespace ZendeNex {
     using System.Html;
     using System.Runtime.CompilerServices;
     using jQueryApi;
-    using UxApi;
 
     /// <summary>
     /// An object to interface with underling csslib representation.

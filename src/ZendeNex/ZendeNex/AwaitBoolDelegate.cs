@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using System.Runtime;
 
 namespace ZendeNex {
     public delegate bool AwaitBoolDelegate();

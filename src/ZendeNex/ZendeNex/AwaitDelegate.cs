@@ -1,7 +1,6 @@
 using System.Html;
 using System.Runtime.CompilerServices;
 using jQueryApi;
-using System.Runtime;
 
 namespace ZendeNex {
     public delegate void AwaitDelegate(Await aw);

@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Html;
-using System.Linq;
 using System.Runtime.CompilerServices;
 using jQueryApi;
 using ZendeNex;
-using System.Runtime;
 
 namespace DrateVan {
     [IgnoreNamespace]

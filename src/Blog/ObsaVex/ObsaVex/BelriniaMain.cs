@@ -1,9 +1,6 @@
 using System.Collections.Generic;
-using System.Linq;
 using System.Html;
-using System.Html.Media.Graphics;
 using System.Runtime.CompilerServices;
-using System.Runtime;
 using jQueryApi;
 using ZendeNex;
 
