@@ -202,7 +202,7 @@ namespace ZendeNex {
         private void ProxyVars() {
             if (this._awp != null) {
                 foreach (var kvp in this.Vars) {
-                    if (_awp.VarsModified[kvp.Key] == false) _awp.Vars[kvp.Key] = kvp.Value;
+                    if (!_awp.VarsModified[kvp.Key]) _awp.Vars[kvp.Key] = kvp.Value;
                 }
             }
         }

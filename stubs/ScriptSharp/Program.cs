@@ -182,6 +182,7 @@ const $b = (o, n) => o[n].bind(o);
         ind = 1;
         var fieldInits = new StringBuilder();
         var staticInit = new StringBuilder();
+        var staticCtor = new StringBuilder();
         ConstructorDeclarationSyntax ctor = null;
         foreach (var m in Members(t))
         {
@@ -203,7 +204,7 @@ const $b = (o, n) => o[n].bind(o);
                     break;
                 case ConstructorDeclarationSyntax c when IsStatic(c):
                     ind = 2;
-                    foreach (var s in c.Body.Statements) staticInit.Append(Stmt(s));
+                    foreach (var s in c.Body.Statements) staticCtor.Append(Stmt(s));
                     ind = 1;
                     break;
                 case ConstructorDeclarationSyntax c:
@@ -246,7 +247,7 @@ const $b = (o, n) => o[n].bind(o);
             if (ctor != null) { ind = 2; foreach (var s in ctor.Body.Statements) body.Append(Stmt(s)); ind = 1; }
             js.Append($"  constructor({(ctor != null ? Params(ctor.ParameterList) : "")}) {{\n{body}  }}\n");
         }
-        if (staticInit.Length > 0) js.Append($"  static $init() {{\n{staticInit}  }}\n");
+        if (staticInit.Length + staticCtor.Length > 0) js.Append($"  static $init() {{\n{staticInit}{staticCtor}  }}\n");
         js.Append("};\n");
         ind = 0;
     }
