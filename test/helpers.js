@@ -11,17 +11,18 @@ async function site(opts = {}) {
     '--disable-background-networking', '--disable-component-update', '--disable-sync', '--no-first-run',
     '--ignore-certificate-errors',
     `--host-resolver-rules=MAP graph.facebook.com 127.0.0.1:${srv.httpsPort}, MAP connect.facebook.net 127.0.0.1:${srv.httpsPort}, MAP * 127.0.0.1:${srv.port}, EXCLUDE localhost`] });
+  const context = () => browser.newContext({ ignoreHTTPSErrors: true, viewport: { width: 1200, height: 800 } });
   return {
-    srv,
+    srv, context,
     // Opens the page in a fresh browser profile (or the context given); errors collects console errors.
-    async open(url = 'http://www.melnebex.example/', context) {
-      context = context || await browser.newContext({ ignoreHTTPSErrors: true, viewport: { width: 1200, height: 800 } });
-      const page = await context.newPage(), errors = [];
+    async open(url = 'http://www.melnebex.example/', ctx) {
+      ctx = ctx || await context();
+      const page = await ctx.newPage(), errors = [];
       page.on('console', (m) => m.type() === 'error' && errors.push(m.text()));
       page.on('pageerror', (e) => errors.push(String(e)));
       await page.goto(url);
       await page.waitForFunction(() => window.BrowserUser && BrowserUser.session && BrowserUser.session.key);
-      return { page, context, errors };
+      return { page, context: ctx, errors };
     },
     async close() { await browser.close(); await srv.close(); },
   };

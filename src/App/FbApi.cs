@@ -116,7 +116,7 @@ namespace ZendeNex
             // First, use the api auth response from local storage if it is still valid
             //
             FbAuthResponse sv = (FbAuthResponse) Storage.GetLocal(FbSvAuthKey);
-            if (sv != null && sv.expiresAt + 60000 >= Date.Now.GetTime()) {
+            if (sv != null && sv.expiresAt - 60000 >= Date.Now.GetTime()) {
                 AuthResponse = sv;
                 _userStatusKnown = true;
                 awp.Done(true);

@@ -30,7 +30,7 @@ namespace DrateVan
             // After dom loads, fine tune the header
             //
             jQuery.OnDocumentReady(delegate() {
-                jQuery.FromObject(Document.Body).CSS(new Dictionary("margin-top", "31px !important"));
+                jQuery.FromObject(Document.Body).CSS(new Dictionary("margin-top", "31px"));
                 jQuery.Select("#logo a").Attribute("href", Config.MelneBexUrl);
 
                 BelriniaToolbar.AddButton("connect to other players", "Connect24.png", "http://games.melnebex.example/connect.html");

@@ -82,10 +82,11 @@ function start(opts = {}) {
   async function app(req, res, name, q) {
     if (req.method === 'POST') new URLSearchParams(await readBody(req)).forEach((v, k) => q.set(k, v));
     if (name === 'file.session.php') {
-      const key = crypto.randomBytes(16).toString('hex');
+      const had = /(?:^|;\s*)session=(\w+)/.exec(req.headers.cookie || '');
+      const key = had && keys.has(had[1]) ? had[1] : crypto.randomBytes(16).toString('hex');
       keys.add(key);
       return json(res, { key, admin: admin !== null && q.get('adminPassword') === admin,
-        REMOTE_ADDR: req.socket.remoteAddress, result: true });
+        REMOTE_ADDR: req.socket.remoteAddress, result: true }, { 'Set-Cookie': `session=${key}; Path=/` });
     }
     if (name === 'file.put.php' || name === 'file.get.php') {
       const ok = keys.has(q.get('password')), at = `${q.get('path')}/${q.get('file')}`;
