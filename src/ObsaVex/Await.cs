@@ -639,10 +639,11 @@ namespace ZendeNex {
         }
 
         private static void LogException(Exception ex, string msg) {
+            LocalExceptions.LogException(ex, msg);
         }
 
         public static Exception AjaxError(string exname, string msg, jQueryXmlHttpRequest request, string verboseMsg, object fnArgs) {
-            return new Exception(msg);
+            return LocalExceptions.AjaxError(exname, msg, request, verboseMsg, fnArgs);
         }
 
         private static string Pathize(string url) {

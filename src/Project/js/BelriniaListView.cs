@@ -247,6 +247,7 @@ div.ListPopBtn img {
   {
    Inform.Debug("BelriniaListView.Close() id = {0}", ListId);
    Stop();
+   TickInterval = 0;
    new Await()
     .AddAw(StoreDataAsyncAw)
     .AddDx((Await a) => {
