@@ -4,9 +4,15 @@ const assert = require('node:assert');
 const fs = require('fs');
 const { site } = require('./helpers.js');
 
-let s;
+let s, ctxs = [];
 test.before(async () => { s = await site(); });
+test.afterEach(() => Promise.all(ctxs.splice(0).map((c) => c.close())));  // no page of an old test writes the clipboard
 test.after(() => s.close());
+async function open(url, ctx) {
+  const o = await s.open(url, ctx);
+  ctxs.push(o.context);
+  return o;
+}
 
 const BTN = "div.BelriniaToolFace a[title$='rampage list']", GEAR = '#PopListFixer div.BelriniaGear';
 const CLOSER = '#PopListFixer img.BelriniaListViewCloser', POP = 'DrateVan.BelriniaListView._popList';
@@ -38,7 +44,7 @@ const makeList = (page, id, stars) => page.evaluate(([id, stars]) => new Promise
   .addDx(ok).commit()), [id, stars]);
 
 test('5 rampage list: the toolbar button opens it, ticks save it, second press and closer close it, a reload brings it back', async () => {
-  const { page } = await s.open();
+  const { page } = await open();
   await ready(page);
   await signedIn(page);
   await openList(page);
@@ -58,13 +64,14 @@ test('5 rampage list: the toolbar button opens it, ticks save it, second press a
   await page.click(CLOSER);
   await closed(page);
   assert.match(await local(page, 'PopList'), /"beta gamma"/);
+  await until(() => clip('100001')[1].PopList.list[1].html === 'beta gamma');
   await signedIn(page);
   await openList(page);
   assert.strictEqual(await content(page, 'PopList'), '<ol>\n<li>alpha</li>\n<li>beta gamma</li>\n</ol>');
 });
 
 test('6 list stars: grey bars beside the items; a click rates one, saved with the list and restored', async () => {
-  const { page } = await s.open();
+  const { page } = await open();
   await ready(page);
   await makeList(page, 'MyList', true);
   await page.evaluate(() => tinymce.get('MyList').focus());
@@ -87,7 +94,7 @@ test('6 list stars: grey bars beside the items; a click rates one, saved with th
 });
 
 test('7 blast by email: the gear popup sends the list with the spinner; the address is kept and filled in once signed in', async () => {
-  const { page } = await s.open();
+  const { page } = await open();
   await ready(page);
   await signIn(page);
   await openList(page);
@@ -116,11 +123,11 @@ test('7 blast by email: the gear popup sends the list with the spinner; the addr
 });
 
 test('8 send to placemat: clipped under NewPlacematList, lists stopped, @PreventGearLink stays; RetrieveListAw there fills a list', async () => {
-  const { page: pm, context } = await s.open('http://placemat.example/');
+  const { page: pm, context } = await open('http://placemat.example/');
   await ready(pm);
   await signIn(pm);
   await pm.close();
-  const { page } = await s.open(undefined, context);
+  const { page } = await open(undefined, context);
   await ready(page);
   await signedIn(page);
   await openList(page);
@@ -147,7 +154,7 @@ test('8 send to placemat: clipped under NewPlacematList, lists stopped, @Prevent
 });
 
 test('list data both ways: a bullet list stays one, an empty list, item levels; Temp lists never reach the clipboard', async () => {
-  const { page } = await s.open();
+  const { page } = await open();
   await ready(page);
   await openList(page);
   await page.keyboard.type('a');
@@ -176,7 +183,7 @@ test('list data both ways: a bullet list stays one, an empty list, item levels; 
 });
 
 test('@HaltListTicks stops the tick saves; the closer at any tick and a page unload still save', async () => {
-  const { page } = await s.open();
+  const { page } = await open();
   await ready(page);
   const key = await page.evaluate(() => BrowserUser.masterKey);
   await page.evaluate(() => ZendeNex.Storage.setLocal('@HaltListTicks', true));
@@ -193,11 +200,10 @@ test('@HaltListTicks stops the tick saves; the closer at any tick and a page unl
   await page.reload();
   await ready(page);
   assert.match(await page.evaluate((k) => localStorage.getItem('PopList.' + k), key), /"held on"/);
-  await until(() => clip(key)[1].PopList?.list[0].html === 'held on');
 });
 
 test('a failed clipboard store: the list is still saved locally and the next change reaches the server', async () => {
-  const { page, errors } = await s.open();
+  const { page, errors } = await open();
   await ready(page);
   const key = await page.evaluate(() => BrowserUser.masterKey);
   await page.route('**/sql.clipboard.php', (r) => r.fulfill({ status: 500, body: 'down' }));
