@@ -1,4 +1,3 @@
-using System.Html;
 using jQueryApi;
 using ObsaVex;
 using ZendeNex;
