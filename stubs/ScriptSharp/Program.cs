@@ -43,7 +43,6 @@ const $entries = d => Object.keys(d).map(k => ({ key: k, value: d[k] }));
 const $count = d => Object.keys(d).length;
 const $clear = d => { for (const k of Object.keys(d)) delete d[k]; };
 const $remove = (a, x) => { const i = a.indexOf(x); if (i >= 0) a.splice(i, 1); return i >= 0; };
-const $b = (o, n) => o[n].bind(o);
 ";
     static readonly HashSet<string> Reserved = new(("arguments await break case catch class const continue debugger default delete do else enum eval export extends " +
         "false finally for function if implements import in instanceof interface let new null package private protected public return static super switch " +
@@ -232,8 +231,6 @@ const $b = (o, n) => o[n].bind(o);
                         else
                             js.Append($"{Ind}{st}{(getter ? "get" : "set")} {JsName(ps)}({(getter ? "" : "value")}) {Body(a.Body, a.ExpressionBody, getter)}\n");
                     }
-                    if (pd is PropertyDeclarationSyntax { ExpressionBody: not null } eb)
-                        js.Append($"{Ind}{(ps.IsStatic ? "static " : "")}get {JsName(ps)}() {Body(null, eb.ExpressionBody, true)}\n");
                     break;
                 default:
                     throw Fail(m, "this member");
@@ -302,7 +299,6 @@ const $b = (o, n) => o[n].bind(o);
                 if (i.Else != null)
                     s += " else " + (i.Else.Statement is IfStatementSyntax ei ? Stmt(ei).TrimStart().TrimEnd('\n') : Embedded(i.Else.Statement));
                 return s + "\n";
-            case WhileStatementSyntax w: return Ind + "while (" + Expr(w.Condition) + ") " + Embedded(w.Statement) + "\n";
             case ForStatementSyntax f:
                 var init = f.Declaration != null ? Decl(f.Declaration) : string.Join(", ", f.Initializers.Select(Expr));
                 return Ind + $"for ({init}; {(f.Condition != null ? Expr(f.Condition) : "")}; {string.Join(", ", f.Incrementors.Select(Expr))}) " + Embedded(f.Statement) + "\n";
@@ -414,12 +410,12 @@ const $b = (o, n) => o[n].bind(o);
                 return Expr(a.Left) + " " + a.OperatorToken.Text + " " + Expr(a.Right);
             case BinaryExpressionSyntax b:
                 {
-                    if (b.IsKind(SyntaxKind.AsExpression)) return Expr(b.Left);
                     if (b.IsKind(SyntaxKind.IsExpression))
                     {
-                        var t = M(b).GetTypeInfo(b.Right).Type;
-                        return t.SpecialType == SpecialType.System_String ? $"typeof({Expr(b.Left)}) === \"string\"" : $"{Operand(b.Left)} instanceof {TypeRef(t)}";
+                        if (M(b).GetTypeInfo(b.Right).Type.SpecialType != SpecialType.System_String) throw Fail(b, "this type test");
+                        return $"typeof({Expr(b.Left)}) === \"string\"";
                     }
+                    if (b.IsKind(SyntaxKind.AsExpression)) throw Fail(b, "an 'as' cast");
                     var cv = M(b).GetConstantValue(b);
                     if (cv.HasValue && cv.Value is string cs) return Str(cs);
                     var op = b.OperatorToken.Text;
@@ -432,11 +428,7 @@ const $b = (o, n) => o[n].bind(o);
             case ConditionalExpressionSyntax c: return Operand(c.Condition) + " ? " + Operand(c.WhenTrue) + " : " + Operand(c.WhenFalse);
             case ObjectCreationExpressionSyntax oc: return New(oc);
             case ImplicitArrayCreationExpressionSyntax ia: return "[" + string.Join(", ", ia.Initializer.Expressions.Select(Expr)) + "]";
-            case ArrayCreationExpressionSyntax ac:
-                if (ac.Initializer != null) return "[" + string.Join(", ", ac.Initializer.Expressions.Select(Expr)) + "]";
-                return "new Array(" + Expr(ac.Type.RankSpecifiers[0].Sizes[0]) + ")";
             case AnonymousFunctionExpressionSyntax f: return Lambda(f);
-            case DefaultExpressionSyntax d: return Default(M(d).GetTypeInfo(d.Type).Type);
             default: throw Fail(e, "this expression");
         }
     }
@@ -476,7 +468,8 @@ const $b = (o, n) => o[n].bind(o);
                 }
             case IMethodSymbol m:
                 if (m.IsStatic) return TypeRef(m.ContainingType) + "." + JsName(m);
-                return recv == null || recv is ThisExpressionSyntax ? $"this.{JsName(m)}.bind(this)" : $"$b({Recv(recv)}, {Str(JsName(m))})";
+                var self = recv == null ? "this" : Recv(recv);
+                return $"{self}.{JsName(m)}.bind({self})";
             default: throw Fail(e, "this name");
         }
     }
@@ -517,9 +510,8 @@ const $b = (o, n) => o[n].bind(o);
             return pairs.Count == 0 ? "{}" : "{ " + string.Join(", ", pairs) + " }";
         }
         if (tpl == "[]") return "[" + string.Join(", ", (init?.Expressions ?? default).Select(Expr)) + "]";
-        var made = "new " + TypeRef(t) + "(" + Args(args) + ")";
-        if (init == null) return made;
-        return "Object.assign(" + made + ", { " + string.Join(", ", init.Expressions.Select(Pair)) + " })";
+        if (init != null) throw Fail(oc, "an initializer on this type");
+        return "new " + TypeRef(t) + "(" + Args(args) + ")";
     }
 
     string Key(ExpressionSyntax k)
