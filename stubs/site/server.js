@@ -79,12 +79,18 @@ function start(opts = {}) {
     json(res, { result: true });
   }
 
+  // One key a browser session, kept in a cookie; the page starts it, as a PHP page with session_start() does.
+  function session(req) {
+    const had = /(?:^|;\s*)session=(\w+)/.exec(req.headers.cookie || '');
+    const key = had && keys.has(had[1]) ? had[1] : crypto.randomBytes(16).toString('hex');
+    keys.add(key);
+    return key;
+  }
+
   async function app(req, res, name, q) {
     if (req.method === 'POST') new URLSearchParams(await readBody(req)).forEach((v, k) => q.set(k, v));
     if (name === 'file.session.php') {
-      const had = /(?:^|;\s*)session=(\w+)/.exec(req.headers.cookie || '');
-      const key = had && keys.has(had[1]) ? had[1] : crypto.randomBytes(16).toString('hex');
-      keys.add(key);
+      const key = session(req);
       return json(res, { key, admin: admin !== null && q.get('adminPassword') === admin,
         REMOTE_ADDR: req.socket.remoteAddress, result: true }, { 'Set-Cookie': `session=${key}; Path=/` });
     }
@@ -120,7 +126,10 @@ function start(opts = {}) {
   function site(req, res) {
     const u = new URL(req.url, 'http://site'), p = u.pathname, q = u.searchParams;
     let m;
-    if (p === '/' || p === '/index.html') return file(res, path.join(HERE, 'index.html'));
+    if (p === '/' || p === '/index.html') {
+      return fs.readFile(path.join(HERE, 'index.html'), (err, data) => err ? notFound(res)
+        : send(res, 200, 'text/html', data, { 'Set-Cookie': `session=${session(req)}; Path=/` }));
+    }
     if (p === '/sitemap.xml') return file(res, path.join(HERE, 'sitemap.xml'));
     if (p === '/favicon.ico') return send(res, 200, 'image/png', PNG);
     if (p === '/belrinia.js') return file(res, path.join(ROOT, 'build/belrinia.js'));
