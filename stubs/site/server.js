@@ -36,9 +36,9 @@ const notFound = (res) => send(res, 404, 'text/plain', 'not found');
 const jsonp = (res, cb, v) => cb && /^[\w$.]+$/.test(cb)
   ? send(res, 200, 'application/javascript', `${cb}(${JSON.stringify(v)});`) : json(res, v);
 
-function file(res, p, type) {
+function file(res, p, type, extra) {
   fs.readFile(p, (err, data) => err ? notFound(res)
-    : send(res, 200, type || TYPES[path.extname(p)] || 'application/octet-stream', data));
+    : send(res, 200, type || TYPES[path.extname(p)] || 'application/octet-stream', data, extra));
 }
 
 function under(dir, rel) {
@@ -86,13 +86,14 @@ function start(opts = {}) {
     keys.add(key);
     return key;
   }
+  const cookie = (key) => ({ 'Set-Cookie': `session=${key}; Path=/` });
 
   async function app(req, res, name, q) {
     if (req.method === 'POST') new URLSearchParams(await readBody(req)).forEach((v, k) => q.set(k, v));
     if (name === 'file.session.php') {
       const key = session(req);
       return json(res, { key, admin: admin !== null && q.get('adminPassword') === admin,
-        REMOTE_ADDR: req.socket.remoteAddress, result: true }, { 'Set-Cookie': `session=${key}; Path=/` });
+        REMOTE_ADDR: req.socket.remoteAddress, result: true }, cookie(key));
     }
     if (name === 'file.put.php' || name === 'file.get.php') {
       const ok = keys.has(q.get('password')), at = `${q.get('path')}/${q.get('file')}`;
@@ -126,10 +127,7 @@ function start(opts = {}) {
   function site(req, res) {
     const u = new URL(req.url, 'http://site'), p = u.pathname, q = u.searchParams;
     let m;
-    if (p === '/' || p === '/index.html') {
-      return fs.readFile(path.join(HERE, 'index.html'), (err, data) => err ? notFound(res)
-        : send(res, 200, 'text/html', data, { 'Set-Cookie': `session=${session(req)}; Path=/` }));
-    }
+    if (p === '/' || p === '/index.html') return file(res, path.join(HERE, 'index.html'), null, cookie(session(req)));
     if (p === '/sitemap.xml') return file(res, path.join(HERE, 'sitemap.xml'));
     if (p === '/favicon.ico') return send(res, 200, 'image/png', PNG);
     if (p === '/belrinia.js') return file(res, path.join(ROOT, 'build/belrinia.js'));
