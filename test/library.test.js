@@ -179,8 +179,9 @@ test('17 Alnerio', async () => {
   w(o => r.push('sel' + o.length), '#wl'); setTimeout(() => $('body').append("<b id='wl'>"), 9);
   window.f = 0; w(o => r.push('fn' + o), () => f); setTimeout(() => f = 1, 80); w(o => r.push('lim' + o.length, Date.now() - t >= 150), '#none', 150);
   $('body').append("<div id='sw'><a id='swa' href='#jumped'>x</a></div>"); $('#sw').click(p('parent'));
-  Alnerio.swallowAllMouseEvents($('#swa')).click(p('own')); $('#swa')[0].click(); r.push(location.hash, Alnerio.lastEvent.type);
-  setTimeout(() => ok(r), 300); })), ['now', 'sync', true, '', 'click', 'd', 'sel1', 'd50', 'fnnull', 'lim0', true]);
+  $('#sw').dblclick(p('dbl')); Alnerio.swallowAllMouseEvents($('#swa')).click(p('own')); $('#swa')[0].click(); r.push(location.hash, Alnerio.lastEvent.type);
+  $('#swa')[0].dispatchEvent(new MouseEvent('dblclick', {bubbles: true})); r.push(Alnerio.lastEvent.type);
+  setTimeout(() => ok(r), 300); })), ['now', 'sync', true, '', 'click', 'dblclick', 'd', 'sel1', 'd50', 'fnnull', 'lim0', true]);
 });
 
 test('17 ConfigCommon: #config, none, broken', async () => {

@@ -97,6 +97,10 @@ test('Facebook sign-in: auth, OnConnect, ForLogin, OnAuthChange, RegisterOnLogin
   assert.deepStrictEqual(r, { chg: 1, parse: ['all', 'logo'], ans0: false, key0: 'k:Anonymous', out: 'out', reg: 'connected',
     scope: { installed: true, publish_stream: true, user_groups: true, email: true }, ans1: true, conn1: true, in: '100001',
     user: ['100001', 'test.user@mail.example'], key1: 'k.100001', pic: 'https://graph.facebook.com/100001/picture' });
+  await page.evaluate(() => localStorage.removeItem('-CacheFbAuth'));  // so that after the reload only the SDK's answer counts
+  await page.reload();
+  await page.waitForFunction(() => window.FbApi && FbApi.userStatusKnown);
+  assert.deepStrictEqual(await page.evaluate(() => [FbApi.isConnected, FbApi.userKey('Prefs')]), [true, 'Prefs.100001']);
   await context.close();
 });
 

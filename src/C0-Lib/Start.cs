@@ -35,7 +35,7 @@ namespace ZendeNex
 
         public static jQueryObject SwallowAllMouseEvents(jQueryObject el) {
             return el.Bind("click.swallowed", e => CancelEvent(e))
-                     .Bind("doubleclick.swallowed", e => CancelEvent(e))
+                     .Bind("dblclick.swallowed", e => CancelEvent(e))
                      .Bind("mousedown.swallowed", e => CancelEvent(e))
                      .Bind("mouseup.swallowed", e => CancelEvent(e))
                      .Bind("mouseover.swallowed", e => CancelEvent(e))

@@ -1,6 +1,12 @@
 // Stand-in for the Facebook JavaScript SDK (connect.facebook.net/en_US/all.js): one configured user.
 (function () {
   var user = __FB_USER__, auth = null, granted = {}, subs = {};
+  // Like the SDK's cookie (init's cookie: true), the sign-in is kept in a cookie of the page's site until it expires.
+  var kept = (document.cookie.match(/(?:^|; )fbsr_standin=([^;]*)/) || [])[1];
+  if (kept) {
+    kept = JSON.parse(decodeURIComponent(kept));
+    if (kept.expiresAt > Date.now()) { auth = kept.auth; auth.expiresIn = kept.expiresAt - Date.now(); granted = kept.granted; }
+  }
   function answer() { return { status: auth ? 'connected' : 'unknown', authResponse: auth }; }
   function fire(name, r) { (subs[name] || []).slice().forEach(function (fn) { fn(r); }); }
   window.FB = {
@@ -10,6 +16,9 @@
       auth = { userID: user.id, accessToken: 'token-' + user.id + '-' + Date.now(), expiresIn: 3600 * 1000, signedRequest: 'signed.' + user.id };
       granted = {};
       String((opts && opts.scope) || '').split(/[\s,]+/).forEach(function (s) { if (s) granted[s] = true; });
+      var at = Date.now() + auth.expiresIn;
+      document.cookie = 'fbsr_standin=' + encodeURIComponent(JSON.stringify({ auth: auth, granted: granted, expiresAt: at }))
+        + '; path=/; expires=' + new Date(at).toUTCString();
       var r = answer();
       setTimeout(function () {
         if (cb) cb(r);
