@@ -1,6 +1,6 @@
 // Stand-in for the Belrinia site's server (its PHP scripts) and the outside hosts the page calls.
 'use strict';
-const http = require('http'), https = require('https'), fs = require('fs'), path = require('path');
+const http = require('http'), https = require('https'), net = require('net'), fs = require('fs'), path = require('path');
 const crypto = require('crypto'), { execFileSync } = require('child_process');
 
 const HERE = __dirname, ROOT = path.resolve(HERE, '../..'), MODS = path.join(ROOT, 'node_modules');
@@ -176,16 +176,27 @@ function start(opts = {}) {
   const h = http.createServer(safe(site));
   const s = https.createServer({ key: fs.readFileSync(key), cert: fs.readFileSync(cert) }, safe(graph));
   fs.rmSync(certDir, { recursive: true, force: true });
+  // A host rule maps a host to one port for both schemes, so the https port takes plain http too: TLS begins with byte 22.
+  const conns = new Set();
+  const both = net.createServer((c) => {
+    conns.add(c.on('close', () => conns.delete(c)));
+    c.once('data', (b) => {
+      c.pause();
+      c.unshift(b);
+      if (b[0] === 22) s.emit('connection', c);
+      else { h.emit('connection', c); c.resume(); }
+    });
+  });
   const listen = (srv, port) => new Promise((ok, fail) => {
     srv.once('error', fail).listen(port, '127.0.0.1', () => ok(srv.address().port));
   });
   const port = opts.port === undefined ? 8080 : Number(opts.port);
   const httpsPort = opts.httpsPort === undefined || opts.httpsPort === '' ? (port ? port + 1 : 0) : Number(opts.httpsPort);
-  const close = () => Promise.all([h, s].map((srv) => new Promise((ok) => {
-    srv.closeAllConnections();
+  const close = () => Promise.all([h, both].map((srv) => new Promise((ok) => {
+    if (srv === h) h.closeAllConnections(); else conns.forEach((c) => c.destroy());
     srv.close(() => ok());
   })));
-  return Promise.all([listen(h, port), listen(s, httpsPort)]).then(([p1, p2]) => ({ port: p1, httpsPort: p2, dataDir, close }),
+  return Promise.all([listen(h, port), listen(both, httpsPort)]).then(([p1, p2]) => ({ port: p1, httpsPort: p2, dataDir, close }),
     (err) => close().then(() => { throw err; }));
 }
 
