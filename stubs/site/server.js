@@ -179,7 +179,7 @@ function start(opts = {}) {
   // A host rule maps a host to one port for both schemes, so the https port takes plain http too: TLS begins with byte 22.
   const conns = new Set();
   const both = net.createServer((c) => {
-    conns.add(c.on('close', () => conns.delete(c)));
+    conns.add(c.on('close', () => conns.delete(c)).on('error', () => c.destroy()));
     c.once('data', (b) => {
       c.pause();
       c.unshift(b);
