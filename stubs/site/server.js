@@ -192,10 +192,11 @@ function start(opts = {}) {
   });
   const port = opts.port === undefined ? 8080 : Number(opts.port);
   const httpsPort = opts.httpsPort === undefined || opts.httpsPort === '' ? (port ? port + 1 : 0) : Number(opts.httpsPort);
-  const close = () => Promise.all([h, both].map((srv) => new Promise((ok) => {
-    if (srv === h) h.closeAllConnections(); else conns.forEach((c) => c.destroy());
-    srv.close(() => ok());
-  })));
+  const close = () => {
+    h.closeAllConnections();
+    conns.forEach((c) => c.destroy());
+    return Promise.all([h, both].map((srv) => new Promise((ok) => srv.close(() => ok()))));
+  };
   return Promise.all([listen(h, port), listen(both, httpsPort)]).then(([p1, p2]) => ({ port: p1, httpsPort: p2, dataDir, close }),
     (err) => close().then(() => { throw err; }));
 }
