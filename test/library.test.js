@@ -119,6 +119,8 @@ test('16 Await loads and their Ajax errors', async () => {
   new Await().handleDl(Await.ajaxLoadError, a => { r.push(a._thrown.message); a.done(); }).loadScript('/none.js').loadJson('nj', '/none.json').loadText('nt', '/none.txt')
     .loadJson('sj', '/sitemap.xml').addDx(() => ok([r, Await.files.nj])).commit(); })),
   [[e('none.js'), e('none.json'), e('none.txt'), e('sitemap.xml', '(200) OK\nparsererror')], null]);
+  await pg.route(/\/none\.js/, r => r.fulfill({ contentType: 'text/javascript', body: 'window.NoneJs = 1;' }));  // a failed load is tried again
+  eq(await ev(pg, () => new Promise(ok => { new Await().loadScript('/none.js').addDx(() => ok(window.NoneJs)).commit(); setTimeout(() => ok('hung'), 3000); })), 1);
 });
 
 test('17 Storage, Uri, Rx and Encoder', async () => {
@@ -131,16 +133,16 @@ test('17 Storage, Uri, Rx and Encoder', async () => {
   S.setSession('s', {q: 1}); r.push(S.getSession('s'), g('s') === undefined); S.defaultLocal('d', 'first'); S.defaultLocal('d', 'second'); S.setLocal('c', {a: [1]});
   r.push(g('d'), S.compareLocal('c', {a: [1]}), S.compareLocal('c', {a: [2]}), S.compareLocal('nope', null));
   S.removeLocal('c'); S.removeSession('s'); return r.concat(L.getItem('c'), sessionStorage.getItem('s')); }, f),
-  [`@@object@@{"a":1,"f":"${f}","n":{"b":[1]}}`, {a: 1, f, n: {b: [1]}}, f, 's', true, false, null, '12', true, {x: 3}, {q: 1}, true, 'first', true, false, false, null, null]);
+  [`@@object@@{"a":1,"f":"${f}","n":{"b":[1]}}`, {a: 1, f, n: {b: [1]}}, f, 's', true, false, null, '12', true, '{"x":3}', {q: 1}, true, 'first', true, false, false, null, null]);
   eq(await ev(pg, () => { const v = Uri.masterVersion, U = Uri, u = 'http://h/a/b.js?x=1'; return [
   U.join('http://a.b/', '/c/', 'd'), U.path(u), U.query(u), U.front(u), U.end(u), U.ext(u),
   U.removeExt('a.b.c'), U.pairs('?a=1&b=x%20y&c&=z&d=e=f'), U.queryData, U.getValue('/p?a=1&b=2', 'b'), U.serialize({a: 'x y', b: null, 'c&': 1}),
   U.addPair('/p?a=1', 'a', '3'), U.uniqueify('/p?a=1').startsWith('/p?a=1&_='), v === localStorage.MasterVersionId,
-  [U.versionize('/x/y.css'), U.versionize('noext'), U.versionize('url(/i/a.png) no-repeat')].join().split(v).join('V'), U.parseFromCss('x url( /a.png ) y'),
+  [U.versionize('/x/y.css'), U.versionize('noext'), U.versionize('url(/i/a.png) no-repeat'), U.versionize('url("/i/q.png")')].join().split(v).join('V'), U.parseFromCss('x url( /a.png ) y'),
   ['HTTPS://x', 'ftp://x', '/x'].map(U.isHttp), Rx.prettyJson({a: 1}, ' '), Rx.addCommas('1234567'),
   Rx.fnStringify({f: function () {}, a: 2}), ['a.b@c.de', 'bad@x', 'a b@c.de'].map(e => Rx.emailFilter.test(e)), Encoder.encode64('héllo ✓')]; }),
   ['http://a.b/c/d', 'http://h/a/b.js', 'x=1', 'http://h/a', 'b.js', '.js', 'a.b', {a: '1', b: 'x y', c: '', d: 'e=f'}, {a: '1', b: 'x y'}, '2',
-  'a=x%20y&b=&c%26=1', '/p?a=3', true, true, '/x/y.css?_=V,noext,url(/i/a.png?_=V) no-repeat', '/a.png', [true, false, false],
+  'a=x%20y&b=&c%26=1', '/p?a=3', true, true, '/x/y.css?_=V,noext,url(/i/a.png?_=V) no-repeat,url(/i/q.png?_=V)', '/a.png', [true, false, false],
   '{\n "a": 1\n}', '1,234,567', '{"f":"function () {}","a":2}', [true, false, false], 'aMOpbGxvIOKckw==']);
 });
 

@@ -75,6 +75,18 @@ test('blog boxes: each box present shows its blog, the absent box is skipped', a
     ['A', 'BlogMoreLink', 'http://blogs.melnebex.example/blog1/', 'read more...', undefined, 0]]);
   assert.deepStrictEqual(asked.sort(), ['1', '2', '4']);
   assert.strictEqual(await page.evaluate(() => jQuery('div.BlogBox3, div.BlogBox4:not(.BlogBox)').length), 0);
+  // a feed's text is shown as text, its post's markup as its text: no script or handler of the feed runs in the page
+  const content = fs.readFileSync(path.join(__dirname, '../stubs/site/blogs/blog4.xml'), 'utf8')
+    .replace('Blog 4 of the Belrinia sites', 'Notes on &lt;canvas&gt; games').replace('Blog 4 newest post', 'Drawing with &lt;svg&gt;')
+    .replace('<img src="/files/belrinia/img/blog4-item.png">', '<img src="/files/belrinia/img/blog4-item.png" onload="window.feedRuns = 1">')
+    .replace('Newest text of blog 4.', 'Play it here:<script>window.feedRuns = 2;</script>');
+  await context.route(/getblog\.php\?name=4/, (r) => r.fulfill({ contentType: 'application/json', body: JSON.stringify({ content }) }));
+  await page.reload();
+  await page.waitForFunction(() => window.jQuery && jQuery('div.BlogBox4.BlogBox').length);
+  await page.waitForTimeout(300);
+  assert.deepStrictEqual(await page.evaluate(() => [jQuery('div.BlogBox4').children().map((i, el) => jQuery(el).text()).get(),
+    jQuery('div.BlogBox4 img').attr('src'), window.feedRuns]), [['Notes on <canvas> games', 'Drawing with <svg>', '', 'Play it here:', 'read more...'],
+    '/files/belrinia/img/blog4-item.png', undefined]);
   await context.close();
 });
 

@@ -8,7 +8,7 @@ let s;
 test.before(async () => { s = await site(); });
 test.after(() => s.close());
 
-const RUN = 'window.run = (f, ...a) => new Promise((ok) => new Await().addAw(f, ...a).addDx((aw) => ok(aw.result)).commit())';
+const RUN = 'window.run = (f, ...a) => new Promise((ok) => { new Await().addAw(f, ...a).addDx((aw) => ok(aw.result)).commit(); setTimeout(() => ok(\'hung\'), 10000); })';
 async function open(url, ctx) {
   const o = await s.open(url, ctx);
   await o.page.evaluate(RUN);
@@ -25,17 +25,19 @@ async function password(page, pw) {
 
 test('admin: shift-click asks the password; a wrong one opens nothing, the right one opens AdminPop; log out ends it', async () => {
   const { page, context } = await open();
-  const answered = page.waitForResponse((q) => /file\.session\.php\?adminPassword=wrong/.test(q.url()));
+  const answered = page.waitForResponse((q) => /file\.session\.php$/.test(q.url()) && q.request().postData() === 'adminPassword=wrong');
   await password(page, 'wrong');
   await answered;
   await page.waitForTimeout(200);
   assert.deepStrictEqual(await page.evaluate(() => [BrowserUser.session.admin, localStorage.getItem('AdminPassword'), jQuery('.BelriniaPop').length]), [false, null, 0]);
   await password(page, 'open-sesame');
   await page.waitForSelector('.BelriniaPop button.AdminLogout');
-  assert.deepStrictEqual(await page.evaluate(() => [BrowserUser.session.admin, localStorage.getItem('AdminPassword')]), [true, 'open-sesame']);
-  const p2 = (await open(undefined, context)).page;  // kept while admin: the reloaded page is admin too
-  await page.close();
-  await p2.waitForFunction(() => BrowserUser.session.admin);
+  assert.deepStrictEqual(await page.evaluate(() => [BrowserUser.session.admin, localStorage.getItem('AdminPassword')]), [true, null]);
+  const p2 = page;  // kept for the tab while admin: the reloaded page is admin too, a new tab is not
+  await p2.reload();
+  await p2.waitForFunction(() => window.BrowserUser && BrowserUser.session.admin);
+  const p3 = (await open(undefined, context)).page;
+  assert.strictEqual(await p3.evaluate(() => BrowserUser.session.admin), false);
   await p2.click('div.wcustomhtml', { modifiers: ['Shift'] });
   await p2.click('.BelriniaPop button.AdminLogout');
   await p2.waitForFunction(() => !jQuery('.BelriniaPop').length);
@@ -110,9 +112,10 @@ test('Facebook rules: cached auth reused until it expires, unknown graph id, FB.
   const r = await page.evaluate(async () => {
     const ask = (at) => new Promise((ok) => {
       Storage.setLocal('-CacheFbAuth', { userID: '100002', connected: true, expiresAt: Date.now() + at });
-      FbApi.getAuthAw({ done: (v) => ok([v, FbApi.authResponse.userID || null]) });
+      const r = [];  // done once: the SDK's own answer, which comes after the cached one, does not answer again
+      FbApi.getAuthAw({ done: (v) => r.push(v, FbApi.authResponse.userID || null) });
+      setTimeout(() => ok(r), 200);
     }), a = await ask(3600000);
-    await new Promise((ok) => setTimeout(ok, 200));  // the SDK's own answer comes after the cached one
     return [a, await ask(-1000), await new Promise((ok) => new Await().addAw(FbApi.reGetUserAw, '999')
       .handleDx("Record doesn't exist", (aw) => ok(aw.result.error.type)).addDx(() => ok('no throw')).commit())];
   });
@@ -155,12 +158,16 @@ test('browser user: session key, MasterKey, Store/Retrieve/Remove, geo info once
 
 test('server data: Sql store, get, changed and remove; Files store and get', async () => {
   const { page, context } = await open();
+  const files = [];
+  page.on('request', (q) => /file\.(put|get)\.php/.test(q.url()) && files.push(q));
   const r = await page.evaluate(async () => [
     await run(Sql.storeDataAw, 'p', 'r1', { r1: { a: 1, t: 'é✓' }, r2: 5 }), await run(Sql.getDataAw, 'p', 'r1'), await run(Sql.dataChangedAw, 'p', 'r1'),
     await run(Sql.storeRecordAw, 'p', 'r1', { b: 2 }), await run(Sql.dataChangedAw, 'p', 'r1'), await run(Sql.getDataAw, 'p', 'r1'),
-    await run(Sql.dataChangedAw, 'p', 'r1'), await run(Files.storeDataAw, 'n', { x: [1] }), await run(Files.getDataAw, 'n')]);
-  assert.deepStrictEqual(r.slice(0, 7).concat(r[8]), [true, { a: 1, t: 'é✓' }, false, true, true, { b: 2 }, false, { x: [1] }]);
-  assert.deepStrictEqual([data('sql.transact.json')['p|r1'].content, data('files.json')['db/hearts/data.txt']], ['{"b":2}', '{"x":[1]}']);
+    await run(Sql.dataChangedAw, 'p', 'r1'), await run(Files.storeDataAw, 'n', { x: [1] }), await run(Files.storeDataAw, 'm', 'big'.repeat(9000)),
+    await run(Files.getDataAw, 'n'), await run(Files.getDataAw, 'm')]);
+  assert.deepStrictEqual(r.slice(0, 7).concat(r.slice(9)), [true, { a: 1, t: 'é✓' }, false, true, true, { b: 2 }, false, { x: [1] }, 'big'.repeat(9000)]);
+  assert.deepStrictEqual([data('sql.transact.json')['p|r1'].content, data('files.json')['db/hearts/n']], ['{"b":2}', '{"x":[1]}']);
+  assert.deepStrictEqual(files.filter((q) => q.method() !== 'POST' || /password/.test(q.url())), []);
   assert.deepStrictEqual(await page.evaluate(async () => [await run(Sql.removeDataAw, 'p', 'r1'), await run(Sql.storeRecordAw, 'p', 'r2', 1),
     await run(Sql.removeRecordAw, 'p', 'r2')]), [true, true, true]);
   assert.ok(!data('sql.transact.json')['p|r1'] && !data('sql.transact.json')['p|r2']);
@@ -169,11 +176,12 @@ test('server data: Sql store, get, changed and remove; Files store and get', asy
 
 test('server data: error answers give false, GetDataAw logs the error and finishes', async () => {
   const { page, context, errors } = await open();
-  await page.route('**/sql.transact.php', (q) => q.fulfill({ status: 500, body: 'down' }));
+  await page.route(/sql\.transact\.php|file\.(put|get)\.php/, (q) => q.fulfill({ status: 500, body: 'down' }));
   const r = await page.evaluate(async () => [await run(Sql.storeRecordAw, 'p', 'e', 1), await run(Sql.dataChangedAw, 'p', 'e'),
-    await run(Sql.removeDataAw, 'p', 'e'), await run(Sql.removeRecordAw, 'p', 'e', '/files/belrinia/App/none.php')]);
+    await run(Sql.removeDataAw, 'p', 'e'), await run(Sql.removeRecordAw, 'p', 'e', '/files/belrinia/App/none.php'),
+    await run(Files.storeDataAw, 'e', 1), await run(Files.getDataAw, 'e')]);
   await page.evaluate(() => run(Sql.getDataAw, 'p', 'e'));
-  assert.deepStrictEqual([r, data('sql.transact.json')['p|e']], [[false, false, false, false], undefined]);
+  assert.deepStrictEqual([r.slice(0, 5), r[5] !== 'hung', data('sql.transact.json')['p|e']], [[false, false, false, false, false], true, undefined]);
   assert.ok(errors.some((e) => /^Sql\.GetDataAw error/.test(e)));
   await context.close();
 });

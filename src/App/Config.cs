@@ -49,12 +49,12 @@ namespace Project
         }
 
         public static string AdminPassword {
-            get { return (string)Storage.GetLocal(AdminPasswordKey); }
+            get { return (string)Storage.GetSession(AdminPasswordKey); }
             set { 
                 if (value == null) {
-                    Storage.RemoveLocal(AdminPasswordKey);
+                    Storage.RemoveSession(AdminPasswordKey);
                 } else {
-                    Storage.SetLocal(AdminPasswordKey, value);
+                    Storage.SetSession(AdminPasswordKey, value);
                 }
             }
         }

@@ -115,10 +115,12 @@ namespace ZendeNex
             // ===========================================
             // First, use the api auth response from local storage if it is still valid
             //
+            bool preDone = false;
             FbAuthResponse sv = (FbAuthResponse) Storage.GetLocal(FbSvAuthKey);
             if (sv != null && sv.expiresAt - 60000 >= Date.Now.GetTime()) {
                 AuthResponse = sv;
                 _userStatusKnown = true;
+                preDone = true;
                 awp.Done(true);
                 Inform.Debug("using cached auth response");
             }
@@ -133,16 +135,16 @@ namespace ZendeNex
                 if (fbr.status == "connected") {
                     AuthResponse = fbr.authResponse;
                     AuthResponse.connected = true;
-                    AuthResponse.expiresAt = AuthResponse.expiresIn + Date.Now.GetTime();
+                    AuthResponse.expiresAt = AuthResponse.expiresIn * 1000 + Date.Now.GetTime();
                     if (AuthResponse.connected != wasConnected || Type.GetScriptType(wasConnected) == "undefined")  DoAuthChanges();
-                    awp.Done(true);
+                    if (!preDone) awp.Done(true);
                 }
                 else {
                     AuthResponse = (FbAuthResponse)(object)new Dictionary();
                     AuthResponse.connected = false;
                     AuthResponse.expiresAt = Date.Now.GetTime() - 1;
                     if (AuthResponse.connected != wasConnected || Type.GetScriptType(wasConnected) == "undefined") DoAuthChanges();
-                    awp.Done(false);
+                    if (!preDone) awp.Done(false);
                 }
                 Storage.SetLocal(FbSvAuthKey, AuthResponse);
             });

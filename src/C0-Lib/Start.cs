@@ -296,7 +296,7 @@ namespace ZendeNex
             int i;
             try {
                 if (Script.IsNull(v)) return Script.Literal("undefined");
-                if (((RegularExpression)Script.Literal("/^@@object@@|^\\{.*\\}$/")).Test(v)) {
+                if (((RegularExpression)Script.Literal("/^@@object@@/")).Test(v)) {
                     i = (v.Substr(0, 1) == "{") ? 0 : 10;
                     expr = v.Substr(i);
                     return Script.Eval("(" + expr + ")");
@@ -575,7 +575,7 @@ namespace ZendeNex
             return Path(uri) + "?" + Serialize(q);
         }
         public static string ParseFromCss(string css) {
-            return (((RegularExpression)Script.Literal("/url\\((.*)\\)/g")).Exec(css ?? "")[1] ?? "").Trim();
+            return (((RegularExpression)Script.Literal("/url\\(\\s*['\"]?(.*?)['\"]?\\s*\\)/g")).Exec(css ?? "")[1] ?? "").Trim();
         }
         public static string BumpVersion() {
             var s = new Date().GetTime().ToString();

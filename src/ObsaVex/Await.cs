@@ -214,7 +214,7 @@ namespace ZendeNex {
             }
             else {
                 AwaitTimer.StopDelayedSpinner();
-                this.Done();
+                if (Scripts[url]) this.Done();
             }
         }
 
@@ -543,6 +543,7 @@ namespace ZendeNex {
                         Scripts[url] = true;
                     };
                     options.Error = (request, textStatus, error) => {
+                        Scripts.Remove(url);
                         this.ThrowEx(AjaxError(AjaxLoadError, url, request, textStatus, fnArgs));
                     };
                     jQuery.Ajax(options);

@@ -55,9 +55,9 @@ div.BlogBox p.BlogParagraph {
           if (data == null) return;
           
           div.Empty().AddClass("BlogBox");
-          jQuery.FromHtml("<h2/>").Html(data.title).AppendTo(div);
+          jQuery.FromHtml("<h2/>").Text(data.title).AppendTo(div);
           jQuery.FromHtml("<a/>")
-            .Html(jQuery.FromHtml("<h3/>").Html(data.name))
+            .Html(jQuery.FromHtml("<h3/>").Text(data.name))
             .AppendTo(div)
             .Attribute("href", data.channelLink);
           if (data.img != null)
@@ -65,7 +65,7 @@ div.BlogBox p.BlogParagraph {
               .Html(jQuery.FromHtml("<img class='BlogImg'/>").Attribute("src", data.img))
               .AppendTo(div)
               .Attribute("href", data.channelLink);
-          jQuery.FromHtml("<p class='BlogParagraph'/>").Append(StripHtml(data.content)).AppendTo(div);
+          jQuery.FromHtml("<p class='BlogParagraph'/>").Text(StripHtml(data.content).GetText()).AppendTo(div);
           jQuery.FromHtml("<a class='BlogMoreLink'/>").Attribute("href", data.channelLink).Html("read more...").AppendTo(div);
 
         })
@@ -74,7 +74,7 @@ div.BlogBox p.BlogParagraph {
 
     public static jQueryObject StripHtml(string html)
     {
-      var jQuery_html = jQuery.FromHtml(html);
+      var jQuery_html = (jQueryObject)Script.Literal("jQuery(jQuery.parseHTML({0}, document.implementation.createHTMLDocument('')))", html);
       jQuery_html.Find("img").Remove();
       return jQuery_html;
     }

@@ -48,9 +48,12 @@ namespace ObsaVex
           bd.link = doc.Find("channel item link").First().GetText();
           bd.pubDate = doc.Find("channel item pubDate").First().GetText();
           bd.content = doc.Find("channel item encoded, channel item [nodeName='content:encoded']").First().GetText();
-          bd.img = jQuery.FromHtml(bd.content).Find("img").First().GetAttribute("src");
+          bd.img = ((jQueryObject)Script.Literal("jQuery(jQuery.parseHTML({0}, document.implementation.createHTMLDocument('')))", bd.content)).Find("img").First().GetAttribute("src");
           awp.Done(bd);
         }
+      }).Fail(delegate {
+        Inform.Error("Failed reading blog at {0}", url);
+        awp.Done();
       });
     }
 

@@ -17,15 +17,15 @@ namespace ZendeNex {
 
         public static string AdminPassword {
             get {
-                return (string)Storage.GetLocal(AdminPasswordKey);
+                return (string)Storage.GetSession(AdminPasswordKey);
             }
 
             set {
                 if (value == null) {
-                    Storage.RemoveLocal(AdminPasswordKey);
+                    Storage.RemoveSession(AdminPasswordKey);
                 }
                 else {
-                    Storage.SetLocal(AdminPasswordKey, value);
+                    Storage.SetSession(AdminPasswordKey, value);
                 }
             }
         }
@@ -186,9 +186,9 @@ namespace ZendeNex {
             }
 
             string adminPassword = AdminPassword;
-            jQuery.GetJson(
-              Uri.AddPair(
-                GetSessionUrl,
+            jQuery.Post(
+              GetSessionUrl,
+              new Dictionary(
                 "adminPassword",
                 adminPassword
               ),
@@ -197,7 +197,8 @@ namespace ZendeNex {
                   Password = Session.key;
                   if (!Session.admin) AdminPassword = null;
                   if (!preDone) awp.Done(data);
-              }
+              },
+              "json"
             );
         }
 

@@ -21,7 +21,7 @@ namespace ZendeNex {
                     jQuery.Ajax(
                       new jQueryAjaxOptions {
                           Url = Files.StoreUrl,
-                          DataType = "jsonp",
+                          DataType = "json",
                           Type = "POST",
                           Data = new Dictionary(
                             "password",
@@ -29,7 +29,7 @@ namespace ZendeNex {
                             "path",
                             "db/hearts",
                             "file",
-                            "data.txt",
+                            n,
                             "content",
                             Rx.FnStringify(v),
                             "createFile",
@@ -39,6 +39,9 @@ namespace ZendeNex {
                           ),
                           Success = delegate(object a, string b, jQueryXmlHttpRequest d) {
                               aw.Done();
+                          },
+                          Error = delegate {
+                              aw.Done(false);
                           },
                       }
                     );
@@ -55,15 +58,15 @@ namespace ZendeNex {
                     jQuery.Ajax(
                       new jQueryAjaxOptions {
                           Url = GetUrl,
-                          Type = "GET",
-                          DataType = "jsonp",
+                          Type = "POST",
+                          DataType = "json",
                           Data = new Dictionary(
                             "password",
                             BrowserUser.Password,
                             "path",
                             "db/hearts",
                             "file",
-                            "data.txt"
+                            n
                           ),
                           Success = delegate(object data, string textStatus, jQueryXmlHttpRequest request) {
                               try {
@@ -75,6 +78,9 @@ namespace ZendeNex {
                               }
                               catch (Exception err) {
                               }
+                              aw.Done();
+                          },
+                          Error = delegate {
                               aw.Done();
                           }
                       }

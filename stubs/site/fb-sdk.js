@@ -5,7 +5,7 @@
   var kept = (document.cookie.match(/(?:^|; )fbsr_standin=([^;]*)/) || [])[1];
   if (kept) {
     kept = JSON.parse(decodeURIComponent(kept));
-    if (kept.expiresAt > Date.now()) { auth = kept.auth; auth.expiresIn = kept.expiresAt - Date.now(); granted = kept.granted; }
+    if (kept.expiresAt > Date.now()) { auth = kept.auth; auth.expiresIn = Math.floor((kept.expiresAt - Date.now()) / 1000); granted = kept.granted; }
   }
   function answer() { return { status: auth ? 'connected' : 'unknown', authResponse: auth }; }
   function fire(name, r) { (subs[name] || []).slice().forEach(function (fn) { fn(r); }); }
@@ -13,10 +13,10 @@
     init: function (opts) {},
     getLoginStatus: function (cb, force) { var r = answer(); setTimeout(function () { cb(r); }, 0); },
     login: function (cb, opts) {
-      auth = { userID: user.id, accessToken: 'token-' + user.id + '-' + Date.now(), expiresIn: 3600 * 1000, signedRequest: 'signed.' + user.id };
+      auth = { userID: user.id, accessToken: 'token-' + user.id + '-' + Date.now(), expiresIn: 3600, signedRequest: 'signed.' + user.id };
       granted = {};
       String((opts && opts.scope) || '').split(/[\s,]+/).forEach(function (s) { if (s) granted[s] = true; });
-      var at = Date.now() + auth.expiresIn;
+      var at = Date.now() + auth.expiresIn * 1000;
       document.cookie = 'fbsr_standin=' + encodeURIComponent(JSON.stringify({ auth: auth, granted: granted, expiresAt: at }))
         + '; path=/; expires=' + new Date(at).toUTCString();
       var r = answer();

@@ -105,9 +105,9 @@ div.ListPopBtn img {
 
   private BelriniaListView(string listId, jQueryObject hostEl, Action<BelriniaListView> optFn)
   {
-   ListViews[listId] = this;
    _hostEl = hostEl;
    ViewData.listId = ListId = listId ?? Alnerio.NewId;
+   ListViews[ListId] = this;
    ListIdSelector = "#" + ListId;
    CloserFn = Close;
    _div = jQuery.FromHtml("<div class='BelriniaListView'/>").AppendTo(_hostEl);
@@ -218,7 +218,7 @@ div.ListPopBtn img {
   {
    if (_closing) return;
    BelriniaClipboard.Set(ListId, data);
-   BrowserUser.Store(ListId, data);
+   BrowserUser.Store(ListId, Json.Stringify(data.list));
    BelriniaClipboard.StoreClipboardAw(Await.AsyncAw);
    RestoreDataAsyncAw(Await.AsyncAw);
   }

@@ -22,7 +22,8 @@ namespace jQueryApi
         public static jQueryObject Window { [ScriptTemplate("jQuery(window)")] get { return null; } }
         public static jQueryBrowser Browser { get { return null; } }
         public static void Ajax(jQueryAjaxOptions options) { }
-        [ScriptName("getJSON")] public static void GetJson(string url, AjaxCallback<object> callback) { }
+        [ScriptName("getJSON")] public static jQueryXmlHttpRequest GetJson(string url, AjaxCallback<object> callback) { return null; }
+        public static void Post(string url, object data, AjaxCallback<object> callback, string dataType) { }
         public static void Get(string url, AjaxCallback<object> callback) { }
         public static void GetScript(string url) { }
         [ScriptName("parseXML")] public static object ParseXml(string xml) { return null; }
@@ -78,6 +79,7 @@ namespace jQueryApi
         public jQueryObject Html(jQueryObject content) { return this; }
         [ScriptName("html")] public string GetHtml() { return null; }
         [ScriptName("text")] public string GetText() { return null; }
+        public jQueryObject Text(string text) { return this; }
         [ScriptName("attr")] public jQueryObject Attribute(string name, string value) { return this; }
         [ScriptName("attr")] public jQueryObject Attribute(Dictionary attributes) { return this; }
         [ScriptName("attr")] public string GetAttribute(string name) { return null; }
@@ -120,6 +122,7 @@ namespace jQueryApi
     {
         public int Status { get { return 0; } }
         public string StatusText { get { return null; } }
+        public jQueryXmlHttpRequest Fail(Action callback) { return this; }
     }
 
     public sealed class jQueryAjaxOptions

@@ -155,7 +155,8 @@ namespace DrateVan
             {
                 if (_buttons[title] != null)
                 {
-                    _buttons[title].Empty().Append(btn);
+                    _buttons[title].Empty().Append(btn.AddClass("BelriniaToolFace"));
+                    if (cns != null) _buttons[title].AddClass(cns);
                 }
                 else
                 {
