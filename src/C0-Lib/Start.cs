@@ -293,12 +293,10 @@ namespace ZendeNex
 
         static object DbUnpackage(string n, System.Html.Data.Storage store) {
             string v = (string)store.GetItem(n), expr;
-            int i;
             try {
                 if (Script.IsNull(v)) return Script.Literal("undefined");
                 if (((RegularExpression)Script.Literal("/^@@object@@/")).Test(v)) {
-                    i = (v.Substr(0, 1) == "{") ? 0 : 10;
-                    expr = v.Substr(i);
+                    expr = v.Substr(10);
                     return Script.Eval("(" + expr + ")");
                 }
                 return StringValue(v);
