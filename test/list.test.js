@@ -197,6 +197,7 @@ test('@HaltListTicks stops the tick saves; the closer at any tick and a page unl
   assert.match(await local(page, 'PopList'), /"held"/);
   await openList(page);
   await page.keyboard.type(' on');
+  await page.route(page.url(), (r) => setTimeout(() => r.continue(), 300));  // the unload save's timer steps run while the page loads, as on a network
   await page.reload();
   await ready(page);
   assert.match(await page.evaluate((k) => localStorage.getItem('PopList.' + k), key), /"held on"/);

@@ -106,6 +106,7 @@ test('a blog the server does not have leaves its box and logs the error; the blo
 
 test('GetBlogHashesAw totals the blogs\' hashes, which change when one blog does', async () => {
   const { page, context } = await s.open();
+  await page.waitForFunction(() => jQuery('div.BlogBox').length === 3);
   const hashes = () => page.evaluate(() => new Promise((done) => new Await()
     .addAw(RssReader.getBlogHashesAw, ['1', '2', '4']).addDx(() => done([RssReader.hashTotal, RssReader.readCount])).commit()));
   const [first, count] = await hashes();
