@@ -33,17 +33,16 @@ test('admin: shift-click asks the password; a wrong one opens nothing, the right
   await password(page, 'open-sesame');
   await page.waitForSelector('.BelriniaPop button.AdminLogout');
   assert.deepStrictEqual(await page.evaluate(() => [BrowserUser.session.admin, localStorage.getItem('AdminPassword')]), [true, null]);
-  const p2 = page;  // kept for the tab while admin: the reloaded page is admin too, a new tab is not
-  await p2.reload();
-  await p2.waitForFunction(() => window.BrowserUser && BrowserUser.session.admin);
-  const p3 = (await open(undefined, context)).page;
-  assert.strictEqual(await p3.evaluate(() => BrowserUser.session.admin), false);
-  await p2.click('div.wcustomhtml', { modifiers: ['Shift'] });
-  await p2.click('.BelriniaPop button.AdminLogout');
-  await p2.waitForFunction(() => !jQuery('.BelriniaPop').length);
-  assert.deepStrictEqual(await p2.evaluate(() => [BrowserUser.session.admin, localStorage.getItem('AdminPassword'), jQuery('.BelriniaPop').length]), [false, null, 0]);
-  await p2.click('div.wcustomhtml', { modifiers: ['Shift'] });
-  await p2.waitForFunction(() => document.activeElement.id === 'BrowserUserPw');
+  await page.reload();  // kept for the tab while admin: the reloaded page is admin too, a new tab is not
+  await page.waitForFunction(() => window.BrowserUser && BrowserUser.session.admin);
+  const other = (await open(undefined, context)).page;
+  assert.strictEqual(await other.evaluate(() => BrowserUser.session.admin), false);
+  await page.click('div.wcustomhtml', { modifiers: ['Shift'] });
+  await page.click('.BelriniaPop button.AdminLogout');
+  await page.waitForFunction(() => !jQuery('.BelriniaPop').length);
+  assert.deepStrictEqual(await page.evaluate(() => [BrowserUser.session.admin, localStorage.getItem('AdminPassword'), jQuery('.BelriniaPop').length]), [false, null, 0]);
+  await page.click('div.wcustomhtml', { modifiers: ['Shift'] });
+  await page.waitForFunction(() => document.activeElement.id === 'BrowserUserPw');
   await context.close();
 });
 
