@@ -17,7 +17,7 @@ test('src/ compiles into one script that parses', () => {
 test('a C# error in a src file stops the build with that file and line', () => {
   const src = path.join(tmp, 'src'), out = path.join(tmp, 'bad/belrinia.js');
   fs.cpSync(path.join(root, 'src'), src, { recursive: true });
-  const file = path.join(src, 'App/Config.cs'), lines = fs.readFileSync(file, 'utf8').split('\n');
+  const file = path.join(src, 'Project/Config.cs'), lines = fs.readFileSync(file, 'utf8').split('\n');
   const at = lines.findIndex((l) => l.includes('FbAppId = "YOUR_FACEBOOK_APP_ID";'));
   lines[at] += ' NoSuchMethod();';
   fs.writeFileSync(file, lines.join('\n'));
