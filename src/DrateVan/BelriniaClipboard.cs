@@ -113,7 +113,7 @@ namespace DrateVan
                         if (data != null && data.json != null) {
                             object a = Json.Parse(data.json);
                             if (Type.GetScriptType(a) == "object") 
-                                _clipboard = (Dictionary<string, object>)(object)jQuery.Extend((object)_clipboard, a);
+                                _clipboard = (Dictionary<string, object>)jQuery.Extend(_clipboard, a);
                         }
                         _isLoaded = true;
                     })

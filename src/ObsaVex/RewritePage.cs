@@ -38,7 +38,7 @@ namespace ObsaVex {
       
       jQuery.Select("#" + PgDataId).Remove();
 
-      PgData.lastUpdate = (int)(new Date()).GetTime();
+      PgData.lastUpdate = new Date().GetTime();
       jQuery.FromHtml("<input id='" + PgDataId + "' type='hidden'/>")
         .AppendTo(jQuery.FromObject(Document.Body))
         .Value(Rx.PrettyJson(PgData));

@@ -59,7 +59,7 @@ namespace ZendeNex {
             if (Data == null) {
                 Data = new BuData();
                 Data.id = Alnerio.NewId;
-                Data.dateCreated = (int)(Date.Now.GetTime());
+                Data.dateCreated = Date.Now.GetTime();
                 Data.ownsIds = new Dictionary<string, int>();
             }
             else {
@@ -109,7 +109,7 @@ namespace ZendeNex {
         }
 
         public static void Save() {
-            Data.dateSaved = (int)(Date.Now.GetTime());
+            Data.dateSaved = Date.Now.GetTime();
             Storage.SetLocal(BuKey, Data);
         }
 

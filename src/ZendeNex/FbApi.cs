@@ -292,7 +292,7 @@ namespace ZendeNex
         
         private static void FbAsyncInit()
         {
-            FbSdk.Event.subscribe("auth.authResponseChange", (Action<FbResponse>) FbAuthResponseChange);
+            FbSdk.Event.subscribe("auth.authResponseChange", FbAuthResponseChange);
             _fbBailoutTmr = Window.SetTimeout(delegate() { 
                 _hasAuthChange = true; 
             }, 30000);

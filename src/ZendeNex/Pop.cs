@@ -164,9 +164,9 @@ div.BelriniaPop.NsbPopInfo div.NsbPopHandle {
 		{
 			if (Closed) return;
 			Closed = true;
-			if (_success && Opt.OkFn != null) Opt.OkFn((jQueryEvent)null);
-			else if (!_success && Opt.CancelFn != null) Opt.CancelFn((jQueryEvent) null);
-			if (Opt.CloseFn != null) Opt.CloseFn((jQueryEvent)null);
+			if (_success && Opt.OkFn != null) Opt.OkFn(null);
+			else if (!_success && Opt.CancelFn != null) Opt.CancelFn(null);
+			if (Opt.CloseFn != null) Opt.CloseFn(null);
 			jQuery.Document.Unbind(_myBindClass);
 			_popList.Remove(this);
 			Element.Remove();

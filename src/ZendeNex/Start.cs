@@ -51,14 +51,14 @@ namespace ZendeNex
             e.PreventDefault();
         }
         public static int RandomOf(int max) {
-            return (int)Math.Floor((int)(Math.Random() * (max + 1)));
+            return (int)Math.Floor(Math.Random() * (max + 1));
         }
 
         public static int SvCnt = 0;
         public static void WaitOn(Action<object> fn, Func<bool> condition, int maxWait) {
             int dt = maxWait < 0 ? -maxWait : Date.Now.GetTime() + (maxWait == 0 ? 5000 : maxWait);
             jQueryObject o = null;
-            bool b = Type.GetScriptType(condition) == "function" ? condition() : (bool)((o = jQuery.Select((string)(object)condition)).Length > 0);
+            bool b = Type.GetScriptType(condition) == "function" ? condition() : (o = jQuery.Select((string)(object)condition)).Length > 0;
             if (Date.Now.GetTime() > dt || b) fn(o);
             else Defer(delegate { WaitOn(fn, condition, -dt); }, 13);
         }
@@ -80,7 +80,7 @@ namespace ZendeNex
         public static extern void StoreDataAw(Await awp, string partitionKey, string rowKey, object content);
         public static void StoreDataAw(Await awp, string partitionKey, string rowKey, object content, string url) {
             if (rowKey != null) {
-                Dictionary<string, object> d = (Dictionary<string, object>)(object)content;
+                Dictionary<string, object> d = (Dictionary<string, object>)content;
                 content = d[rowKey];
             }
             StoreRecordAw(awp, partitionKey, rowKey, content, url);
