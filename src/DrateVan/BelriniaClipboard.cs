@@ -93,10 +93,9 @@ namespace DrateVan
                 awp.Done();
             }
             else if (_isLoading) {
-                Action fn = delegate() {
+                Alnerio.Defer(delegate() {
                     RetrieveClipboardAw(awp);
-                };
-                Alnerio.Defer(fn, 13);
+                }, 13);
             }
             else {
                 _isLoading = true;

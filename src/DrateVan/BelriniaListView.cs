@@ -129,8 +129,7 @@ div.ListPopBtn img {
 
   public static void InitAw(Await awp, string listId, jQueryObject hostEl, Action<BelriniaListView> optFn)
   {
-   BelriniaListView tmp = new BelriniaListView(listId, hostEl, optFn);
-   tmp.InitAw2(awp);
+   new BelriniaListView(listId, hostEl, optFn).InitAw2(awp);
   }
 
   private void InitAw2(Await awp)
@@ -209,8 +208,7 @@ div.ListPopBtn img {
   public override bool IsDirty()
   {
    string prevText = (string)BrowserUser.Retrieve(ListId);
-   Dictionary<string, BelriniaListItem> x = BelriniaList.ListFromDom(TinyMce.MceElements("li", ListId));  //retrieve list
-   string nextText = Json.Stringify(x);
+   string nextText = Json.Stringify(BelriniaList.ListFromDom(TinyMce.MceElements("li", ListId)));
    return prevText != nextText;
   }
 
@@ -230,8 +228,7 @@ div.ListPopBtn img {
    int i = 0;
    jQueryObject edEls = TinyMce.MceElements("li", ListId);
    foreach (var kvp in Data) {
-    BelriniaStar tmp = new BelriniaStar(ListId, i, edEls[i], kvp.Value.Level);
-    tmp.ui.AppendTo(TinyMce.MceEditArea(ListId));
+    new BelriniaStar(ListId, i, edEls[i], kvp.Value.Level).ui.AppendTo(TinyMce.MceEditArea(ListId));
     i += 1;
    }
   }
@@ -333,8 +330,7 @@ div.ListPopBtn img {
    BelriniaListView found = GetListById(listId);
    if (found == null) return null;
    var list = BelriniaList.ListFromDom(TinyMce.MceElements("li", found.ListId));
-   string html = BelriniaList.ConvertToHtml(list);
-   return html;
+   return BelriniaList.ConvertToHtml(list);
   }
 
   public static BelriniaListView GetListById(string listId)

@@ -38,8 +38,7 @@ namespace ObsaVex
           var content = (string)((Dictionary)data)["content"];
           HashTotal = Hash(content + HashTotal);
           ReadCount++;
-          var xml = jQuery.ParseXml(content);
-          var doc = jQuery.FromObject(xml);
+          var doc = jQuery.FromObject(jQuery.ParseXml(content));
           var bd = new BlogData();
           bd.channelLink = doc.Find("channel link").First().GetText();
           bd.title = doc.Find("channel description").First().GetText();

@@ -77,8 +77,7 @@ namespace ZendeNex {
             if (jQuery.IsFunction(required))
             {
                 var fn = (AwaitBoolDelegateObject)required;
-                var bvl = fn(awp.Result);
-                if (!bvl) awp.Abort();
+                if (!fn(awp.Result)) awp.Abort();
                 else awp.Done();
             }
             else if (awp.Result != required) awp.Abort();
@@ -631,9 +630,7 @@ namespace ZendeNex {
 
         private DynamicStyleSheet HasStyleSheet(string url) {
             var sheets = (DynamicStyleSheet[]) Type.GetField(Window.Document, "styleSheets");
-            DynamicStyleSheet sheet;
-            foreach (var t in sheets) {
-                sheet = t;
+            foreach (var sheet in sheets) {
                 if (string.IsNullOrEmpty(sheet.href) == false && sheet.href.IndexOf(url) >= 0) return sheet;
             }
             return null;

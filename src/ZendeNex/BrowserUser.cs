@@ -185,12 +185,11 @@ namespace ZendeNex {
                 }
             }
 
-            string adminPassword = AdminPassword;
             jQuery.Post(
               GetSessionUrl,
               new Dictionary(
                 "adminPassword",
-                adminPassword
+                AdminPassword
               ),
               delegate(object data) {
                   Session = (SessionData)data;

@@ -48,9 +48,8 @@ namespace ZendeNex
 				header = (fnArgs ?? "anonymous") + "() ";
 			else if (Type.GetScriptType(fnArgs) == "object")
 				header = fnArgs != null? ((string)Script.Literal("{0}.callee.name", fnArgs) ?? "anonymous") + "() " : "";
-			string urlInfo = "";
 			var ex = new Exception(exType + ": " + msg + IsLoggedTxt);
-			msg = header + ex + (!string.IsNullOrEmpty(urlInfo)? "\n" + urlInfo : "");
+			msg = header + ex;
 			Type.SetField(ex, "mylogged", true);
 			Inform.RawError(msg);
 			SaveLog(ErrorLogName, msg);

@@ -379,45 +379,40 @@ div.BelriniaPop.NsbPopInfo div.NsbPopHandle {
 		{
 			var pop = new Pop();
 			pop._awp = awp;
-			var po = pop.Opt;
-			po.Set(fn);
+			pop.Opt.Set(fn);
 			pop.Configure();
 		}
 
 		jQueryEventHandler OkFn()
 		{
-			jQueryEventHandler fn = null;
 			jQueryEventHandler okFn;
 			if ((okFn = Opt.OkFn) != null || Opt.Ok)
 			{
 				Opt.Ok = true;
-				if (fn == null) fn = e =>
+				return e =>
 				{
 					_success = true;
 					if (okFn != null) okFn(e);
 					Opt.OkFn = null;
 					Close();
 				};
-				return fn;
 			}
 			return null;
 		}
 
 		jQueryEventHandler CancelFn()
 		{
-			jQueryEventHandler fn = null;
 			jQueryEventHandler cancelFn;
 			if ((cancelFn = Opt.CancelFn) != null || Opt.Cancel)
 			{
 				Opt.Cancel = true;
-				if (fn == null) fn = e =>
+				return e =>
 				{
 					_success = false;
 					if (cancelFn != null) cancelFn(e);
 					Opt.CancelFn = null;
 					Close();
 				};
-				return fn;
 			}
 			return null;
 		}

@@ -292,12 +292,11 @@ namespace ZendeNex
         }
 
         static object DbUnpackage(string n, System.Html.Data.Storage store) {
-            string v = (string)store.GetItem(n), expr;
+            string v = (string)store.GetItem(n);
             try {
                 if (Script.IsNull(v)) return Script.Literal("undefined");
                 if (((RegularExpression)Script.Literal("/^@@object@@/")).Test(v)) {
-                    expr = v.Substr(10);
-                    return Script.Eval("(" + expr + ")");
+                    return Script.Eval("(" + v.Substr(10) + ")");
                 }
                 return StringValue(v);
             }
@@ -420,7 +419,7 @@ namespace ZendeNex
         }
 
         public static void ReSurface() {
-            var gl = jQuery.Select("#HiderSurface, div.VirtualGlass")
+            jQuery.Select("#HiderSurface, div.VirtualGlass")
                 .CSS(new Dictionary("width", Metrics.DocumentWidth(), "height", Metrics.DocumentHeight()));
         }
 
