@@ -153,7 +153,7 @@ div.BelriniaPop.NsbPopInfo.BelriniaGearPop img.Closer {
 
         private void SendMail(jQueryEvent e)
         {
-            string content = BelriniaListView.GetListHtml("PopList");
+            string content = BelriniaListView.GetListHtml(BelriniaListView.PopListId);
             _savedData["to"] = jQuery.Select("#blastEmail").GetValue();
 
             Pop.CloseAll();
@@ -173,7 +173,7 @@ div.BelriniaPop.NsbPopInfo.BelriniaGearPop img.Closer {
         private void SendToPlacemat(jQueryEvent e)
         {
             new Await()
-            .AddAw(BelriniaListView.ClipListAw, "PopList", "NewPlacematList")
+            .AddAw(BelriniaListView.ClipListAw, BelriniaListView.PopListId, Project.Config.PlacematClipboardKey)
             .AddAw((a) =>
             {
                 Pop.CloseAll();

@@ -46,7 +46,7 @@ namespace ZendeNex {
     Success = delegate(object a, string b, jQueryXmlHttpRequest d) { awp.Done(); },
     Error = delegate(jQueryXmlHttpRequest request, string textStatus, Exception error) {
      Inform.Error("Error sending mail {0} {1}", textStatus, error);
-     awp.ThrowEx(new Exception("Send Mail Error"));
+     awp.ThrowEx(new Exception(LocalExceptions.SendMailError));
     },
    });
   }

@@ -396,7 +396,7 @@ namespace ZendeNex
                 }
                 else if (fbData != null && fbData.error != null) {
                     awp.Result = fbData;
-                    awp.ThrowEx(new Exception("Record doesn't exist"));
+                    awp.ThrowEx(new Exception(LocalExceptions.RecordNotExists));
                 }
                 else {
                     ao.Error(request, textStatus, null);
@@ -404,7 +404,7 @@ namespace ZendeNex
             };
             ao.Error = delegate(jQueryXmlHttpRequest request, string textStatus, System.Exception error) {
                 awp.ThrowAjax(
-                    "Ajax Load Error",
+                    LocalExceptions.AjaxLoadError,
                     string.Format("fbid {0}", id),
                     request,
                     textStatus,

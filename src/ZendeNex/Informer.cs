@@ -132,10 +132,10 @@ namespace ZendeNex {
             msg = string.Format(msg, v1, v2, v3, v4);
 
             // LogException has already output this.
-            if (msg.IndexOf(" (LOGGED=true)") == -1) {
+            if (msg.IndexOf(LocalExceptions.IsLoggedTxt) == -1) {
                 Script.Literal("if (window.console) console.error({0})", msg);
 
-                LocalExceptions.SaveLog("Error", msg);
+                LocalExceptions.SaveLog(LocalExceptions.ErrorLogName, msg);
             }
         }
 
