@@ -13,7 +13,7 @@ namespace DrateVan {
     text-align: center;
 }
 ";
-        static AjaxCallback<Object> hc = delegate(object data) {
+        static AjaxCallback<Object> ShowSitemapLinks = delegate(object data) {
             jQuery.Select("div.wsite-footer .paragraph").Remove();
             jQueryObject dom = jQuery.FromObject(data);
             string postStr = "";
@@ -32,7 +32,7 @@ namespace DrateVan {
 
         static BelriniaFooter() {
             MyCss.AddStyleOnce(typeof(BelriniaFooter).FullName, Css);
-            jQuery.Get("sitemap.xml", hc);
+            jQuery.Get("sitemap.xml", ShowSitemapLinks);
         }
     }
 }

@@ -69,8 +69,8 @@ div.ListPopBtn img {
 }
 ";
   public const string PopListId = "PopList";
-  public const string WriteListBtnTitle1 = "rampage list";
-  private const string WriteListBtnTitle2 = "close rampage list";
+  public const string WriteListBtnTitle = "rampage list";
+  private const string CloseListBtnTitle = "close rampage list";
   public static Dictionary<string, BelriniaListView> ListViews = new Dictionary<string, BelriniaListView>();
   public bool Closer;
   public string CloseBtnFace = Uri.Join(Project.Config.ImgPath2, "closebtn34.png");
@@ -295,12 +295,12 @@ div.ListPopBtn img {
    if (_popListIsUp) {
     if (_popList != null) _popList.Close();
     _popListIsUp = false;
-    jQuery.Select("div.BelriniaToolFace a[title='" + BelriniaListView.WriteListBtnTitle2 + "']").Attribute("title", WriteListBtnTitle1);
+    jQuery.Select("div.BelriniaToolFace a[title='" + BelriniaListView.CloseListBtnTitle + "']").Attribute("title", WriteListBtnTitle);
    } else {
     new Await()
      .AddDl((Await aw) => {
       _popListIsUp = true;
-      jQuery.Select("div.BelriniaToolFace a[title='" + WriteListBtnTitle1 + "']").Attribute("title", WriteListBtnTitle2);
+      jQuery.Select("div.BelriniaToolFace a[title='" + WriteListBtnTitle + "']").Attribute("title", CloseListBtnTitle);
       InitAw(
        aw,
        PopListId,

@@ -36,7 +36,7 @@ namespace DrateVan
                 BelriniaToolbar.AddButton("connect to other players", "Connect24.png", "http://games.melnebex.example/connect.html");
                 BelriniaToolbar.AddButton("placemat process", "placemat65.png", "http://placemat.melnebex.example/");
                 BelriniaToolbar.AddButton("glad hearts game", "HeartIcon65.png", "http://gladhearts.melnebex.example/");
-                BelriniaToolbar.AddButton(BelriniaListView.WriteListBtnTitle1, "addlist65.png", BelriniaListView.PopUsrList);
+                BelriniaToolbar.AddButton(BelriniaListView.WriteListBtnTitle, "addlist65.png", BelriniaListView.PopUsrList);
                 BelriniaToolbar.AddButton("melnebex home", "PNLogoWithText.png", Config.MelneBexUrl, "BelriniaHomeTool");
 
                 Alnerio.Defer(delegate() {

@@ -181,9 +181,9 @@ div.BelriniaPop.NsbPopInfo div.NsbPopHandle {
 		#endregion Close
 
 		[AlternateSignature]
-		extern void OOk();
+		extern void OnOk();
 
-		void OOk(jQueryEvent e)
+		void OnOk(jQueryEvent e)
 		{
 			_success = true;
 			Close();
@@ -226,7 +226,7 @@ div.BelriniaPop.NsbPopInfo div.NsbPopHandle {
 					.FromHtml("<button class='OkBtn'/>")
 					.AppendTo(Element)
 					.Html(Opt.OkFace ?? "Ok")
-					.Click(OOk);
+					.Click(OnOk);
 			}
 			if (Opt.Cancel)
 			{
